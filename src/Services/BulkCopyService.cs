@@ -160,5 +160,5 @@ public sealed class BulkCopyService : IBulkCopyService
     /// A closing bracket is doubled so that it cannot end the quoted identifier early; a null name
     /// yields "[]".
     /// </summary>
-    private static string QuoteIdentifier(string? name) => $"[{name?.Replace("]", "]]")}]";
+    internal static string QuoteIdentifier(string? name) => $"[{name?.Replace("]", "]]")}]";
 }

@@ -342,7 +342,7 @@ namespace DatabaseSync.Services
             return true;
         }
 
-        private static string GetFullDataType(ColumnInfo column)
+        internal static string GetFullDataType(ColumnInfo column)
         {
             // The type name is upper-cased only to pick the switch branch; the returned text keeps
             // the original casing.

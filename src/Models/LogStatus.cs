@@ -1,0 +1,10 @@
+/*
+ * The outcome a log entry records.
+ */
+namespace DatabaseSync.Models;
+
+public enum LogStatus
+{
+    Success,
+    Error
+}

@@ -1,0 +1,16 @@
+/*
+ * Points the application data folder (XDG_CONFIG_HOME on Linux) at a new temporary folder before
+ * any test builds a service, so profiles, settings and logs never touch the user's own files.
+ */
+using System.Runtime.CompilerServices;
+
+namespace DatabaseSync.Tests;
+
+internal static class TestEnvironment
+{
+    [ModuleInitializer]
+    internal static void UseTemporaryApplicationData()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("dbsync-tests").FullName);
+    }
+}
