@@ -24,6 +24,9 @@ public partial class MainWindow : Window
         _viewModel = viewModel;
         DataContext = _viewModel;
 
+        // The saved profiles are listed once the window is up.
+        Loaded += async (s, e) => await _viewModel.LoadProfilesCommand.ExecuteAsync(null);
+
         // Sync PasswordBox contents with the ViewModel password properties
         SourcePasswordBox.PasswordChanged += (s, e) =>
         {

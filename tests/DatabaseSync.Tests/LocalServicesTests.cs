@@ -21,12 +21,15 @@ public class LocalServicesTests
         await service.SaveConnectionProfileAsync(new ConnectionProfile { Name = "Test", Server = "two" });
         await service.SaveConnectionProfileAsync(new ConnectionProfile { Name = "PROD", Server = "three" });
 
-        var profiles = await NewConnectionService().LoadConnectionProfilesAsync();
+        // Other test classes keep profiles in the same file; only these two names are looked at.
+        async Task<List<ConnectionProfile>> LoadOwnAsync() =>
+            (await NewConnectionService().LoadConnectionProfilesAsync()).Where(p => p.Name.ToLowerInvariant() is "prod" or "test").ToList();
+        var profiles = await LoadOwnAsync();
         Assert.Equal(["Test", "PROD"], profiles.Select(p => p.Name));
         Assert.Equal("three", profiles[1].Server);
 
         await service.DeleteConnectionProfileAsync(new ConnectionProfile { Name = "test" });
-        Assert.Equal(["PROD"], (await service.LoadConnectionProfilesAsync()).Select(p => p.Name));
+        Assert.Equal(["PROD"], (await LoadOwnAsync()).Select(p => p.Name));
     }
 
     [Fact]
