@@ -160,10 +160,13 @@ public partial class MainViewModel : ObservableObject
     /// copies all those that take data in one run of the synchronization service.
     /// </summary>
     [RelayCommand]
-    private Task SynchronizeAsync() => RunAsync(async () =>
+    private Task SynchronizeAsync() =>
+        SelectedDestinationProfile is { IsGuarded: true } guarded && !Confirm($"'{guarded.Name}' is a guarded profile. Write to this database?")
+            ? Task.CompletedTask
+            : RunAsync(SynchronizeComparedTablesAsync);
+
+    private async Task SynchronizeComparedTablesAsync()
     {
-        if (SelectedDestinationProfile is { IsGuarded: true } guarded
-            && !Confirm($"'{guarded.Name}' is a guarded profile. Write to this database?")) return;
         if (await ConnectionStringsAsync() is not (var source, var destination)) return;
         _cancellation = new CancellationTokenSource();
         var token = _cancellation.Token;
@@ -188,7 +191,7 @@ public partial class MainViewModel : ObservableObject
         await _synchronizationService.SynchronizeTablesAsync(source, destination, tables, new SyncOptions(),
             new Progress<TransferProgress>(p => Progress = p), AddLog, token);
         StatusMessage = $"Synchronized {tables.Count} tables.";
-    });
+    }
 
     [RelayCommand]
     private void Cancel() => _cancellation?.Cancel();
