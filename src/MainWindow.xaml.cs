@@ -46,7 +46,9 @@ public partial class MainWindow : Window
         // Reflect ViewModel password and busy state changes in the UI
         _viewModel.PropertyChanged += (s, e) =>
         {
-            if (e.PropertyName == nameof(MainViewModel.SourcePassword))
+            // A box that already holds the value is left alone: rewriting it moves the caret to
+            // the start while the user types.
+            if (e.PropertyName == nameof(MainViewModel.SourcePassword) && SourcePasswordBox.Password != (_viewModel.SourcePassword ?? string.Empty))
             {
                 _isUpdatingPassword = true;
                 // A null model password clears the box.
@@ -54,7 +56,7 @@ public partial class MainWindow : Window
                 // Reset at once so that later typing by the user reaches the model again.
                 _isUpdatingPassword = false;
             }
-            else if (e.PropertyName == nameof(MainViewModel.DestinationPassword))
+            else if (e.PropertyName == nameof(MainViewModel.DestinationPassword) && DestinationPasswordBox.Password != (_viewModel.DestinationPassword ?? string.Empty))
             {
                 _isUpdatingPassword = true;
                 DestinationPasswordBox.Password = _viewModel.DestinationPassword ?? string.Empty;

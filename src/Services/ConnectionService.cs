@@ -3,7 +3,8 @@
  * connection profiles as one indented JSON list in the user's application data folder. Saving and
  * deleting both load the whole list, change it in memory and rewrite the file. Profile names match
  * without regard to case, so saving under an existing name replaces that profile. Read errors give
- * an empty list instead of an exception.
+ * an empty list instead of an exception when loading; saving and deleting then fail and leave the
+ * file as it is.
  */
 using System;
 using System.Collections.Generic;
@@ -106,9 +107,11 @@ public sealed class ConnectionService : IConnectionService
 
     public async Task SaveConnectionProfileAsync(ConnectionProfile profile)
     {
-        // Load returns an empty list when the file is missing or unreadable, so saving then writes
-        // a file that holds only the new profile.
+        // Load returns an empty list when the file is missing or unreadable. Reading an unreadable
+        // file again lets its error through, so it is not overwritten with the new profile alone.
         var profiles = await LoadConnectionProfilesAsync();
+        if (profiles.Count == 0 && File.Exists(_profilesFilePath))
+            System.Text.Json.JsonSerializer.Deserialize<List<ConnectionProfile>>(await File.ReadAllTextAsync(_profilesFilePath), _jsonOptions);
         
         // Remove existing profile with same name
         profiles.RemoveAll(p => p.Name.Equals(profile.Name, StringComparison.OrdinalIgnoreCase));
@@ -151,6 +154,9 @@ public sealed class ConnectionService : IConnectionService
         try
         {
             var profiles = await LoadConnectionProfilesAsync();
+            // As in saving, an unreadable file throws here rather than being emptied.
+            if (profiles.Count == 0 && File.Exists(_profilesFilePath))
+                System.Text.Json.JsonSerializer.Deserialize<List<ConnectionProfile>>(await File.ReadAllTextAsync(_profilesFilePath), _jsonOptions);
             // Deleting a name that is not present still rewrites the file, unchanged; any error is
             // swallowed, so the caller gets no failure signal.
             profiles.RemoveAll(p => p.Name.Equals(profile.Name, StringComparison.OrdinalIgnoreCase));

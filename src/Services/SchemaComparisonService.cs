@@ -127,6 +127,9 @@ namespace DatabaseSync.Services
             }
             catch
             {
+                // A failed query or a cancellation reaches the caller; a partial list would pass
+                // for a complete comparison.
+                throw;
             }
 
             return results;
@@ -239,6 +242,9 @@ namespace DatabaseSync.Services
             }
             catch
             {
+                // A failed query or a cancellation reaches the caller; a partial list would pass
+                // for a complete comparison.
+                throw;
             }
 
             return results;

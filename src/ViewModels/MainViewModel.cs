@@ -104,10 +104,19 @@ public partial class MainViewModel : ObservableObject
     private async Task EditProfileAsync(ConnectionProfile? profile)
     {
         if (profile is null || ShowEditProfileDialog(profile) is not { } edited) return;
-        // A renamed profile replaces the old one rather than standing beside it.
-        if (profile.Name != "" && !edited.Name.Equals(profile.Name, StringComparison.OrdinalIgnoreCase))
-            await _connectionService.DeleteConnectionProfileAsync(profile);
-        await _connectionService.SaveConnectionProfileAsync(edited);
+        try
+        {
+            // A renamed profile replaces the old one rather than standing beside it.
+            if (profile.Name != "" && !edited.Name.Equals(profile.Name, StringComparison.OrdinalIgnoreCase))
+                await _connectionService.DeleteConnectionProfileAsync(profile);
+            await _connectionService.SaveConnectionProfileAsync(edited);
+        }
+        catch (Exception ex)
+        {
+            // A profiles file that cannot be read or written is reported and left as it is.
+            StatusMessage = "Error: " + ex.Message;
+            return;
+        }
         await LoadProfilesAsync();
         StatusMessage = $"Profile '{edited.Name}' saved.";
     }

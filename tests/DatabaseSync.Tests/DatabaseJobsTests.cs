@@ -49,6 +49,10 @@ public class DatabaseJobsTests(SqlServerFixture sql) : IClassFixture<SqlServerFi
             "Retyped SchemaDifferent DropCreateAndCopy 1/1", "Same RowCountMatch Skip 2/2"
         ], results.Select(r => $"{r.TableName} {r.Status} {r.UserAction} {r.SourceRowCount}/{r.DestinationRowCount}"));
         Assert.Equal("Truncate & Copy", results[1].RecommendedAction);
+
+        // A destination that refuses the login fails the comparison instead of giving an empty one.
+        var refused = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(destination) { Password = "wrong" }.ConnectionString;
+        await Assert.ThrowsAsync<Microsoft.Data.SqlClient.SqlException>(() => new SchemaComparisonService(new SchemaService()).CompareDatabasesAsync(source, refused));
     }
 
     [Fact]
@@ -63,6 +67,9 @@ public class DatabaseJobsTests(SqlServerFixture sql) : IClassFixture<SqlServerFi
             ["Id Match", "Name Different", "Gone Missing in Destination", "Extra Only in Destination"],
             results.Select(r => $"{r.ColumnName} {r.MatchStatus}"));
         Assert.Equal(("nvarchar(50)", "nvarchar(80)"), (results[1].SourceDataType, results[1].DestinationDataType));
+
+        var refused = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(destination) { Password = "wrong" }.ConnectionString;
+        await Assert.ThrowsAsync<Microsoft.Data.SqlClient.SqlException>(() => new SchemaComparisonService(new SchemaService()).CompareTableSchemaAsync(source, refused, "dbo", "T"));
     }
 
     [Fact]

@@ -30,6 +30,14 @@ public class LocalServicesTests
 
         await service.DeleteConnectionProfileAsync(new ConnectionProfile { Name = "test" });
         Assert.Equal(["PROD"], (await LoadOwnAsync()).Select(p => p.Name));
+
+        // A file that cannot be read is kept: the save fails and the delete leaves it alone.
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DatabaseSync", "connection-profiles.json");
+        await File.WriteAllTextAsync(path, "[{");
+        await Assert.ThrowsAnyAsync<System.Text.Json.JsonException>(() => service.SaveConnectionProfileAsync(new ConnectionProfile { Name = "New" }));
+        await service.DeleteConnectionProfileAsync(new ConnectionProfile { Name = "PROD" });
+        Assert.Equal("[{", await File.ReadAllTextAsync(path));
+        File.Delete(path);
     }
 
     [Fact]
