@@ -31,11 +31,9 @@ namespace DatabaseSync
                     // Configure credential settings
                     services.AddSingleton<Models.CredentialStorageSettings>(provider =>
                     {
-                        var settingsService = provider.GetRequiredService<ISettingsService>();
                         // The factory returns default settings; OnStartup later fills in this same
                         // instance, since it is registered as a singleton.
-                        var settings = new Models.CredentialStorageSettings();
-                        return settings;
+                        return new Models.CredentialStorageSettings();
                     });
                     
                     // Register services

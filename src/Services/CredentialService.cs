@@ -199,9 +199,8 @@ public sealed partial class CredentialService : ICredentialService
         try
         {
             var secretName = reference["kv://".Length..];
-            Azure.Response<KeyVaultSecret> response = await _secretClient.GetSecretAsync(secretName);
             // Response<KeyVaultSecret> converts implicitly to the secret it carries.
-            KeyVaultSecret secret = response;
+            KeyVaultSecret secret = await _secretClient.GetSecretAsync(secretName);
             return secret.Value;
         }
         catch (Exception ex)
