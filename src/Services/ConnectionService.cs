@@ -107,11 +107,9 @@ public sealed class ConnectionService : IConnectionService
 
     public async Task SaveConnectionProfileAsync(ConnectionProfile profile)
     {
-        // Load returns an empty list when the file is missing or unreadable. Reading an unreadable
-        // file again lets its error through, so it is not overwritten with the new profile alone.
-        var profiles = await LoadConnectionProfilesAsync();
-        if (profiles.Count == 0 && File.Exists(_profilesFilePath))
-            System.Text.Json.JsonSerializer.Deserialize<List<ConnectionProfile>>(await File.ReadAllTextAsync(_profilesFilePath), _jsonOptions);
+        // Unlike Load, the read lets an unreadable file's error through, so the file is not
+        // overwritten with the new profile alone.
+        var profiles = await ReadConnectionProfilesAsync();
         
         // Remove existing profile with same name
         profiles.RemoveAll(p => p.Name.Equals(profile.Name, StringComparison.OrdinalIgnoreCase));
@@ -133,15 +131,7 @@ public sealed class ConnectionService : IConnectionService
     {
         try
         {
-            // A missing file is the normal first-run case and means no profiles yet.
-            if (!File.Exists(_profilesFilePath))
-                return new List<ConnectionProfile>();
-
-            var json = await File.ReadAllTextAsync(_profilesFilePath);
-            // A file containing the JSON literal null deserializes to null, which the fallback
-            // turns into an empty list.
-            return System.Text.Json.JsonSerializer.Deserialize<List<ConnectionProfile>>(json, _jsonOptions)
-                   ?? new List<ConnectionProfile>();
+            return await ReadConnectionProfilesAsync();
         }
         catch
         {
@@ -149,14 +139,25 @@ public sealed class ConnectionService : IConnectionService
         }
     }
 
+    private async Task<List<ConnectionProfile>> ReadConnectionProfilesAsync()
+    {
+        // A missing file is the normal first-run case and means no profiles yet.
+        if (!File.Exists(_profilesFilePath))
+            return new List<ConnectionProfile>();
+
+        var json = await File.ReadAllTextAsync(_profilesFilePath);
+        // A file containing the JSON literal null deserializes to null, which the fallback
+        // turns into an empty list.
+        return System.Text.Json.JsonSerializer.Deserialize<List<ConnectionProfile>>(json, _jsonOptions)
+               ?? new List<ConnectionProfile>();
+    }
+
     public async Task DeleteConnectionProfileAsync(ConnectionProfile profile)
     {
         try
         {
-            var profiles = await LoadConnectionProfilesAsync();
             // As in saving, an unreadable file throws here rather than being emptied.
-            if (profiles.Count == 0 && File.Exists(_profilesFilePath))
-                System.Text.Json.JsonSerializer.Deserialize<List<ConnectionProfile>>(await File.ReadAllTextAsync(_profilesFilePath), _jsonOptions);
+            var profiles = await ReadConnectionProfilesAsync();
             // Deleting a name that is not present still rewrites the file, unchanged; any error is
             // swallowed, so the caller gets no failure signal.
             profiles.RemoveAll(p => p.Name.Equals(profile.Name, StringComparison.OrdinalIgnoreCase));
